@@ -101,7 +101,7 @@ namespace mergexmltv
 					ArgsOk = false;
 				}
 			}
-			else if (args.Length >= 5 && (args[0] == "-h" || args[0] == "--help"))
+			else if (args.Length > 0 && (args[0] == "-h" || args[0] == "--help"))
 			{
 				ArgsOk = false;
 			}
