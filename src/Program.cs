@@ -201,14 +201,15 @@ namespace mergexmltv
 								localzonerectify = localzonerectify.Replace(":", "");
 								if (!localzonerectify.StartsWith("-")) localzonerectify = "+" + localzonerectify;
 							}
-							// This needs start and stop attributes that end in a five-character
-							// offset.
+							// This needs a start attribute; the stop attribute is optional and is corrected
+							// only when present.
+							bool HasStop = node.Attributes["stop"] != null;
 							DateTime ExactStartTime = ConvertToTime(node.Attributes["start"].Value, ConvertToLocalTime);
-							DateTime ExactStopTime = ConvertToTime(node.Attributes["stop"].Value, ConvertToLocalTime);
+							DateTime ExactStopTime = HasStop ? ConvertToTime(node.Attributes["stop"].Value, ConvertToLocalTime) : ExactStartTime;
 							CorrectedStarttime = ExactStartTime.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
 							CorrectedStoptime = ExactStopTime.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
 							node.Attributes["start"].Value = $"{CorrectedStarttime} {localzonerectify}";
-							node.Attributes["stop"].Value = $"{CorrectedStoptime} {localzonerectify}";
+							if (HasStop) node.Attributes["stop"].Value = $"{CorrectedStoptime} {localzonerectify}";
 						}
 						mergedXmltv.DocumentElement.AppendChild(mergedXmltv.ImportNode(node, true));
 					}
@@ -223,6 +224,8 @@ namespace mergexmltv
 		{
 			TimeZone localzone = TimeZone.CurrentTimeZone;
 			string tzone = XmltvTime.Substring(XmltvTime.Length - 5, 5);
+			// A time without an offset is in UTC, as the XMLTV format assumes.
+			if (!tzone.StartsWith("+") && !tzone.StartsWith("-")) tzone = "+0000";
 			string signtzone = tzone.Substring(0, 1);
 			// The offset's sign is dropped here and applied below. Worked example: "20220312183000
 			// +0100" gives tzone "+0100", then "+0100:00", then "+01:00:00", and Substring(1, 8)

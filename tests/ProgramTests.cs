@@ -76,6 +76,15 @@ namespace mergexmltv.tests
 		}
 
 		[Fact]
+		public void UtcTakesAMissingStopAndAMissingOffset()
+		{
+			File.WriteAllText(FileA, "<tv><programme start=\"20220312183000 +0100\" channel=\"a.ch\"/><programme start=\"20220312183000\" stop=\"20220312193000\" channel=\"b.ch\"/></tv>");
+			Run(null, "-t", "UTC", "-o", OutPath, FileA);
+			Assert.Equal(new[] { "20220312173000 +0000", null }, Times("a.ch"));
+			Assert.Equal(new[] { "20220312183000 +0000", "20220312193000 +0000" }, Times("b.ch"));
+		}
+
+		[Fact]
 		public void LocalConvertsToTheMachineOffset()
 		{
 			Run("Etc/GMT-2", "-t", "LOCAL", "-o", OutPath, FileA);
