@@ -220,7 +220,7 @@ namespace mergexmltv
 				ExitMergeXmltv();
 			}
 		}
-		public static DateTime ConvertToTime(string XmltvTime, bool ConvertTo)
+		public static DateTime ConvertToTime(string XmltvTime, bool ConvertToLocalTime)
 		{
 			TimeZone localzone = TimeZone.CurrentTimeZone;
 			string tzone = XmltvTime.Substring(XmltvTime.Length - 5, 5);
@@ -234,14 +234,14 @@ namespace mergexmltv
 			// The local offset is taken for the current moment, not the programme's date, so every
 			// programme gets the same offset whatever its date.
 			TimeSpan localets = localzone.GetUtcOffset(System.DateTime.Now);
-			if (!ConvertTo)
+			if (!ConvertToLocalTime)
 			{
 				localets = TimeSpan.Parse("00:00:00");
 			}
 			TimeSpan Rectify;
 			// Rectify moves a time from its stated offset to UTC, plus the local offset when
-			// ConvertTo is set. With "+0100" and KEEP off, 18:30 becomes 17:30 UTC. With LOCAL at
-			// +0200, it becomes 19:30.
+			// ConvertToLocalTime is set. With "+0100" and KEEP off, 18:30 becomes 17:30 UTC. With
+			// LOCAL at +0200, it becomes 19:30.
 			if (signtzone == "-")
 			{
 				Rectify = localets + tzonets;
