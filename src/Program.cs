@@ -236,7 +236,7 @@ namespace mergexmltv
 			TimeSpan localets = localzone.GetUtcOffset(System.DateTime.Now);
 			if (!ConvertToLocalTime)
 			{
-				localets = TimeSpan.Parse("00:00:00");
+				localets = TimeSpan.Zero;
 			}
 			TimeSpan Rectify;
 			// Rectify moves a time from its stated offset to UTC, plus the local offset when
