@@ -153,14 +153,14 @@ namespace mergexmltv
 						// XML ends the run before anything is written.
 						doc.Load(Files[i]);
 					}
-					catch (System.Exception)
+					catch (Exception)
 					{
 						Console.WriteLine("------------------------------------------");
 						Console.WriteLine($"Invalid Path or Filename: {Files[i]}");
 						Console.WriteLine("------------------------------------------");
 						ExitMergeXmltv();
 					}
-					doc.LoadXml(System.IO.File.ReadAllText(Files[i]));
+					doc.LoadXml(File.ReadAllText(Files[i]));
 					XmlNodeList channelnodes = doc.SelectNodes("tv/channel");
 					foreach (XmlNode channel in channelnodes)
 					{
@@ -178,7 +178,7 @@ namespace mergexmltv
 				// file come before any programme in the output.
 				for (int i = 0; i < Files.Count; i++)
 				{
-					filetime.LoadXml(System.IO.File.ReadAllText(Files[i]));
+					filetime.LoadXml(File.ReadAllText(Files[i]));
 					XmlNodeList filenodes = filetime.SelectNodes("tv/programme");
 					foreach (XmlNode node in filenodes)
 					{
@@ -193,7 +193,7 @@ namespace mergexmltv
 							{
 								ConvertToLocalTime = true;
 								System.TimeZone localzone = System.TimeZone.CurrentTimeZone;
-								localzonerectify = localzone.GetUtcOffset(System.DateTime.Now).ToString();
+								localzonerectify = localzone.GetUtcOffset(DateTime.Now).ToString();
 								// TimeSpan text is trimmed to a numeric offset. For example,
 								// "01:00:00" becomes "01:00:", then "0100", then "+0100", and
 								// "-05:00:00" becomes "-0500".
@@ -233,7 +233,7 @@ namespace mergexmltv
 			TimeSpan tzonets = TimeSpan.Parse(tzone.Insert(5, ":00").Insert(3, ":").Substring(1, 8));
 			// The local offset is taken for the current moment, not the programme's date, so every
 			// programme gets the same offset whatever its date.
-			TimeSpan localets = localzone.GetUtcOffset(System.DateTime.Now);
+			TimeSpan localets = localzone.GetUtcOffset(DateTime.Now);
 			if (!ConvertToLocalTime)
 			{
 				localets = TimeSpan.Zero;
